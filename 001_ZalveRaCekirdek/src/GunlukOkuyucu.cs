@@ -7,6 +7,9 @@ using System.Text;
 
 namespace ZalveRa.Cekirdek;
 
+/// <summary>Köprünün bir günlük dosyası (yol, günü, bayt boyu).</summary>
+public sealed record GunlukDosyasi(string Yol, DateTime Tarih, long Boyut);
+
 /// <summary>
 /// Köprünün günlük dosyalarını okur. Okuyucunun kilidi köprünün
 /// yazımını engellemez: dosya paylaşımlı açılır.

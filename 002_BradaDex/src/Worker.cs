@@ -130,11 +130,11 @@ namespace BradaDex
 
         private async Task KanitTestiCalistirAsync(string panelIp, CancellationToken ct)
         {
-            _logger.LogInformation("Kanıt testi: {PanelIp}:{Port} adresine bağlanılıyor...", panelIp, PanelDirectClient.Port);
+            _logger.LogInformation("Kanıt testi: {PanelIp}:{Port} adresine bağlanılıyor...", panelIp, PanelDirectClient.VarsayilanPort);
             try
             {
                 var komut = PanelCommandBuilder.CreateGetDeviceInfoCommand();
-                var yanit = await _panelClient.KomutGonderVeYanitAlAsync(panelIp, komut, ct: ct);
+                var yanit = await _panelClient.KomutGonderVeYanitAlAsync(panelIp, komut, iptalToken: ct);
 
                 // The trailing 0 is passed through as given; okuyucuSayisi is only logged when
                 // parsing succeeds.
@@ -145,7 +145,7 @@ namespace BradaDex
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Kanıt testi BAŞARISIZ — {PanelIp}:{Port} bağlantısı kurulamadı.", panelIp, PanelDirectClient.Port);
+                _logger.LogError(ex, "Kanıt testi BAŞARISIZ — {PanelIp}:{Port} bağlantısı kurulamadı.", panelIp, PanelDirectClient.VarsayilanPort);
             }
         }
     }

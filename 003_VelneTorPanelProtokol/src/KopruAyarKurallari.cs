@@ -102,9 +102,7 @@ namespace VelneTor.PanelProtokol
         public static BulutGunlukDurumu GunlukSatiriniSiniflandir(string? satir)
         {
             if (string.IsNullOrEmpty(satir)) return BulutGunlukDurumu.Ilgisiz;
-            // Order matters: "BAŞARILI" is a prefix of "BAŞARISIZ", so a failure line also matches
-            // this test. With this order, any line with the failure text is classed as Basarili
-            // and the next test is never reached for it.
+            // "BAŞARILI" and "BAŞARISIZ" part after "BAŞARI", so each line matches only its own test.
             if (Bulur(satir, "kimlik doğrulaması BAŞARILI")) return BulutGunlukDurumu.Basarili;
             if (Bulur(satir, "kimlik doğrulaması BAŞARISIZ")) return BulutGunlukDurumu.Basarisiz;
             if (Bulur(satir, "token'ı reddediyor")) return BulutGunlukDurumu.AnahtarReddedildi;
