@@ -3,7 +3,7 @@ using BradaDex;
 // Hem Windows Hizmeti hem konsol: ayarlar ve günlük ProgramData\RenvetiaPanelKoprusu altında.
 const string ServisAdi = "RenvetiaPanelKoprusu";
 var veriKlasoru = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ServisAdi);
-Directory.CreateDirectory(veriKlasoru);
+Directory.CreateDirectory(veriKlasoru); // yoksa ayar dosyasının izleyicisi üst klasörün tamamını izler
 
 var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
 builder.Services.AddWindowsService(o => o.ServiceName = ServisAdi);
