@@ -32,11 +32,11 @@ public sealed class CekirdekTestleri : IDisposable
         var ayarlar = Dosya("""{ "Logging": { "Seviye": "Information" }, "PanelBridge": { "Token": "", "TestPanelIp": "127.0.0.2" } }""");
         ayarlar.TokenYaz("  yeni-token  ");
         ayarlar.BulutAdresiYaz(" wss://bulut.ornek.invalid/ws ");
-        ayarlar.PanelleriYaz([new("SN2", "127.0.0.3"), new("sn1", "127.0.0.2"), new("SN3", " ")]);
+        ayarlar.PanelleriYaz([new("SN2", "127.0.0.3"), new("SN1", "127.0.0.9"), new("sn1", "127.0.0.2"), new("SN3", " ")]);
 
         Assert.True(ayarlar.TokenTanimliMi());
         Assert.Equal("wss://bulut.ornek.invalid/ws", ayarlar.BulutAdresi());
-        Assert.Equal([new("sn1", "127.0.0.2"), new("SN2", "127.0.0.3")], ayarlar.PanelleriOku());
+        Assert.Equal([new("SN1", "127.0.0.2"), new("SN2", "127.0.0.3")], ayarlar.PanelleriOku());
         var kok = JsonNode.Parse(File.ReadAllText(ayarlar.DosyaYolu!))!;
         Assert.Equal("yeni-token", kok["PanelBridge"]!["Token"]!.ToString());
         Assert.Equal("127.0.0.2", kok["PanelBridge"]!["TestPanelIp"]!.ToString());

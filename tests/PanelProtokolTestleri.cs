@@ -161,6 +161,7 @@ public class KopruAyarKurallariTestleri
 
         Assert.True(KopruAyarKurallari.PanelIpGecerliMi(" 127.0.0.2 ", out var temiz) && temiz == "127.0.0.2");
         Assert.False(KopruAyarKurallari.PanelIpGecerliMi("127.1", out _));
+        Assert.False(KopruAyarKurallari.PanelIpGecerliMi("127.0.0.010", out _));
         Assert.False(KopruAyarKurallari.PanelIpGecerliMi("::ffff:127.0.0.2", out _));
     }
 

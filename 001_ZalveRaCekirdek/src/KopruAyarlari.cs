@@ -226,8 +226,9 @@ public sealed class KopruAyarlari
         Degistir(panelBridge =>
         {
             // The whole mapping is rebuilt, so entries missing from the argument are removed; a
-            // repeated serial keeps its last IP.
-            JsonObject sozluk = new();
+            // repeated serial, in any letter case, keeps its last IP, since the bridge's settings
+            // refuse two keys that differ only in case.
+            JsonObject sozluk = new(new JsonNodeOptions { PropertyNameCaseInsensitive = true });
             foreach ((string seriNo, string ip) in paneller)
             {
                 sozluk[seriNo] = ip;

@@ -90,8 +90,10 @@ namespace VelneTor.PanelProtokol
         {
             temiz = (metin ?? "").Trim();
             // Requiring exactly three dots rejects short IPv4 forms such as "10.1" that
-            // IPAddress.TryParse would accept. The family check then rejects any IPv6 text.
+            // IPAddress.TryParse would accept, and a part with a leading zero, which it reads as
+            // octal ("010" is 8). The family check then rejects any IPv6 text.
             return temiz.Count(k => k == '.') == 3 &&
+                   temiz.Split('.').All(parca => parca.Length < 2 || parca[0] != '0') &&
                    IPAddress.TryParse(temiz, out var adres) &&
                    adres.AddressFamily == AddressFamily.InterNetwork;
         }
