@@ -17,6 +17,6 @@ exec unshare -n bash -c '
   PanelBridge__BulutWsUrl=ws://127.0.0.1:8765/ PanelBridge__Token=$KOPRU_TOKEN PanelBridge__TestPanelIp=127.0.0.2 \
   PanelBridge__PanelEslesmeleri__PANEL1=127.0.0.2 PanelBridge__PanelEslesmeleri__PANEL2=127.0.0.3 \
   PanelBridge__PanelEslesmeleri__PANEL3=127.0.0.4 \
-    dotnet 002_BradaDex/$cikti/BradaDex.dll &
+    dotnet BradaDex/$cikti/BradaDex.dll &
   dotnet stubs/SahteBulut/$cikti/SahteBulut.dll 8765 "$BULUT_TOKEN"
 '
