@@ -50,8 +50,7 @@ namespace BradaDex
                     var paket = await udp.ReceiveAsync(zaman.Token);
                     // Packets that fail to parse, including this service's own broadcast if it is
                     // received back, are silently dropped.
-                    PanelDiscoverBilgisi bilgi = null;
-                    if (PanelCommandBuilder.TryParseDiscover2Response(paket.Buffer, out bilgi))
+                    if (PanelCommandBuilder.TryParseDiscover2Response(paket.Buffer, out var bilgi))
                         sonuc[bilgi.IpAdresi] = bilgi;
                 }
             }

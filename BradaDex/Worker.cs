@@ -5,7 +5,7 @@ namespace BradaDex
 {
     public interface IPanelAdresCozucu
     {
-        string IpCoz(string panelSeriNo);
+        string? IpCoz(string panelSeriNo);
     }
 
     public class Worker : BackgroundService
@@ -136,9 +136,8 @@ namespace BradaDex
                 var komut = PanelCommandBuilder.CreateGetDeviceInfoCommand();
                 var yanit = await _panelClient.KomutGonderVeYanitAlAsync(panelIp, komut, iptalToken: ct);
 
-                // The trailing 0 is passed through as given; okuyucuSayisi is only logged when
-                // parsing succeeds.
-                if (PanelCommandBuilder.TryParseDeviceInfoResponse(yanit, out byte okuyucuSayisi, 0))
+                // okuyucuSayisi is only logged when parsing succeeds.
+                if (PanelCommandBuilder.TryParseDeviceInfoResponse(yanit, out byte okuyucuSayisi, PanelCommandBuilder.DirektGovdeBaslangic))
                     _logger.LogInformation("Kanıt testi BAŞARILI — panel yanıt verdi, okuyucu sayısı: {OkuyucuSayisi}", okuyucuSayisi);
                 else
                     _logger.LogWarning("Panel yanıt verdi ama ayrıştırılamadı, ham yanıt ({Uzunluk} byte): {Yanit}", yanit.Length, Convert.ToHexString(yanit));
