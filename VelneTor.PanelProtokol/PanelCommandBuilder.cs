@@ -123,13 +123,13 @@ public static class PanelCommandBuilder
     /// </summary>
     public static byte[] CreateSetLevelInfoCommand(byte level, bool counterValid, ushort limit = 0)
     {
-        byte[] pakets = { 0x55, 0x55, 0xCC, 0xCC, 0x6A, 0x0A, level, (byte)(counterValid ? 1 : 0), 0x00, 0x00 };
+        byte[] packet = { 0x55, 0x55, 0xCC, 0xCC, 0x6A, 0x0A, level, (byte)(counterValid ? 1 : 0), 0x00, 0x00 };
         // This depends on a little-endian host: limit 300 (0x012C) gives byte 8 = 0x2C and byte 9
         // = 0x01.
         var limitBytes = BitConverter.GetBytes(limit);
-        pakets[8] = limitBytes[0];
-        pakets[9] = limitBytes[1];
-        return pakets;
+        packet[8] = limitBytes[0];
+        packet[9] = limitBytes[1];
+        return packet;
     }
 
     /// <summary>

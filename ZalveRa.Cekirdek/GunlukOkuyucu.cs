@@ -117,10 +117,10 @@ public static class GunlukOkuyucu
     /// iç hata satırları.
     /// </summary>
     private static bool SorunSatiriMi(string satir)
-        => satir.Contains("[UYARI]", System.StringComparison.Ordinal)
-        || satir.Contains("[HATA]", System.StringComparison.Ordinal)
-        || satir.Contains("[KRİTİK]", System.StringComparison.Ordinal)
-        || satir.StartsWith("    ", System.StringComparison.Ordinal);
+        => satir.Contains("[UYARI]", StringComparison.Ordinal)
+        || satir.Contains("[HATA]", StringComparison.Ordinal)
+        || satir.Contains("[KRİTİK]", StringComparison.Ordinal)
+        || satir.StartsWith("    ", StringComparison.Ordinal);
 
     public static void KlasoruAc()
     {

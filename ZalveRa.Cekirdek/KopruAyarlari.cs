@@ -28,7 +28,7 @@ public sealed class KopruAyarlari
     private static string _veriKlasoruAdi = VarsayilanAd;
 
     public static string ProgramDataKlasoru =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), _veriKlasoruAdi);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), _veriKlasoruAdi);
 
     /// <summary>Kurulum varsayılan adlarla yapılmış mı (servis + veri klasörü).</summary>
     public static bool VarsayilanKurulumMu => ServisAdi == VarsayilanAd && _veriKlasoruAdi == VarsayilanAd;
@@ -57,7 +57,7 @@ public sealed class KopruAyarlari
 
     private static string? DegeriAl(string arguman, string onek)
     {
-        if (!arguman.StartsWith(onek, System.StringComparison.OrdinalIgnoreCase))
+        if (!arguman.StartsWith(onek, StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
@@ -213,7 +213,7 @@ public sealed class KopruAyarlari
         if (string.IsNullOrWhiteSpace(token))
         {
             // A blank key is refused, so the existing key is never replaced by an empty one.
-            throw new System.ArgumentException("Boş anahtar yazılamaz.", nameof(token));
+            throw new ArgumentException("Boş anahtar yazılamaz.", nameof(token));
         }
         Degistir(panelBridge => panelBridge["Token"] = token.Trim());
     }
@@ -221,7 +221,7 @@ public sealed class KopruAyarlari
     public void BulutAdresiYaz(string adres)
         => Degistir(panelBridge => panelBridge["BulutWsUrl"] = adres.Trim());
 
-    public void PanelleriYaz(System.Collections.Generic.IEnumerable<PanelEslemesi> paneller)
+    public void PanelleriYaz(IEnumerable<PanelEslemesi> paneller)
     {
         Degistir(panelBridge =>
         {
@@ -241,20 +241,20 @@ public sealed class KopruAyarlari
     /// Diski okur, değişiklikle üretip yazar. Bozuk dosyada
     /// hiçbir şeyi ezmez (Parse istisna fırlatır, yazıma gelmez).
     /// </summary>
-    private void Degistir(System.Action<JsonObject> islem)
+    private void Degistir(Action<JsonObject> islem)
     {
         if (!Bulundu)
         {
-            throw new System.InvalidOperationException("Ayar dosyası bulunamadı.");
+            throw new InvalidOperationException("Ayar dosyası bulunamadı.");
         }
         // The file is read again here instead of using any earlier read, so only the one property
         // changes and everything else in the file is kept.
         string icerik = File.ReadAllText(DosyaYolu!);
-        JsonNode kok = JsonNode.Parse(icerik) ?? throw new System.InvalidOperationException("Ayar dosyası okunamadı (boş).");
+        JsonNode kok = JsonNode.Parse(icerik) ?? throw new InvalidOperationException("Ayar dosyası okunamadı (boş).");
         // The file must already contain a PanelBridge object; the section is never created.
         if (kok["PanelBridge"] is not JsonObject panelBridge)
         {
-            throw new System.InvalidOperationException("Dosyada \"PanelBridge\" bölümü bulunamadı — dosya bozuk olabilir.");
+            throw new InvalidOperationException("Dosyada \"PanelBridge\" bölümü bulunamadı — dosya bozuk olabilir.");
         }
         islem(panelBridge);
         GuvenliYaz(DosyaYolu!, kok.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
